@@ -214,7 +214,7 @@ namespace LightWeightIntegration
                 case LwtUtil.LwtExecutionStatus.RebootRequiredBeforeInstall:
                     // After the pre-install reboot, a toggle that was switched off while waiting
                     // records the uninstall step as failed instead of going on to install.
-                    execStatus = LwtConfig.Instance.Enabled ? LwtUtil.LwtExecutionStatus.CheckIfRebootRequired : LwtUtil.LwtExecutionStatus.UninstallStepFailed;
+                    execStatus = LwtConfig.Instance.Enabled ? LwtUtil.LwtExecutionStatus.CheckIfRebootRequired : LwtUtil.LwtExecutionStatus.UninstallFailed;
                     break;
                 case LwtUtil.LwtExecutionStatus.RebootRequiredAfterInstall:
                     execStatus = lwtUtil.SendDiscoveryCmd(true);

@@ -4,8 +4,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using com.branovik.agent.framework;
-using com.branovik.agent.framework.util;
+using dradaria.agent.framework;
+using dradaria.agent.framework.util;
 using LightWeightIntegration.Interfaces;
 using Newtonsoft.Json;
 

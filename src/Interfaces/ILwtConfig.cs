@@ -1,4 +1,5 @@
 using System;
+using dradaria.agent.framework;
 
 namespace LightWeightIntegration.Interfaces
 {

@@ -1,4 +1,4 @@
-using com.branovik.agent.framework.serverproxy;
+using dradaria.agent.framework.serverproxy;
 
 namespace LightWeightIntegration.Interfaces
 {

@@ -169,8 +169,8 @@ namespace LightWeightIntegration.LwtStatusHandler
 
                 // A reboot_required value of exactly "true" wins over the installed check, so the
                 // status is RebootRequired even when the agent id is empty. Any other value,
-                // including null or "True", falls through to ServiceStarted or NotPresent.
-                CurrentInstallStatus = json.reboot_required == "true" ? LwtInstallStatus.RebootRequired : isInstalled ? LwtInstallStatus.ServiceStarted : LwtInstallStatus.NotPresent;
+                // including null or "True", falls through to Installed or NotInstalled.
+                CurrentInstallStatus = json.reboot_required == "true" ? LwtInstallStatus.RebootRequired : isInstalled ? LwtInstallStatus.Installed : LwtInstallStatus.NotInstalled;
             }
             catch (Exception ex1)
             {
@@ -218,7 +218,7 @@ namespace LightWeightIntegration.LwtStatusHandler
                 var json = GetDiscoveryData(golangLocation);
 
                 var isInstalled = output.Contains("SentinelOne is installed") && !string.IsNullOrEmpty(json.third_party_agent_id);
-                CurrentInstallStatus = json.reboot_required == "true" ? LwtInstallStatus.RebootRequired : isInstalled ? LwtInstallStatus.ServiceStarted : LwtInstallStatus.NotPresent;
+                CurrentInstallStatus = json.reboot_required == "true" ? LwtInstallStatus.RebootRequired : isInstalled ? LwtInstallStatus.Installed : LwtInstallStatus.NotInstalled;
 
                 oneDeepComplexT.AddComplexValue("install_status", CurrentInstallStatus);
 

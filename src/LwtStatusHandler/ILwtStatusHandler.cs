@@ -11,12 +11,12 @@ namespace LightWeightIntegration.LwtStatusHandler
         /// <summary>
         /// Sends a component update to the server through the given logger's context.
         /// </summary>
-        void SendComponentStatusUpdate(com.branovik.agent.framework.util.OneDeepComplexTConfig componentUpdateData, com.branovik.agent.framework.IAgentLog logger);
+        void SendComponentStatusUpdate(dradaria.agent.framework.util.OneDeepComplexTConfig componentUpdateData, dradaria.agent.framework.IAgentLog logger);
 
         /// <summary>
         /// Runs a command line through the module and returns its output as text.
         /// </summary>
-        string ExecuteGolangCmd(string cmd, com.branovik.agent.framework.IAgentLog logger);
+        string ExecuteGolangCmd(string cmd, dradaria.agent.framework.IAgentLog logger);
 
     }
 }
