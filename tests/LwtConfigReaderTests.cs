@@ -1,0 +1,45 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace LightWeightIntegration.Tests
+{
+    public class LwtConfigReaderTests : AgentTest
+    {
+        private const string InstallConfig = "{\"agent_version\":\"23.4.1\",\"console_url\":\"https://console.test\"}";
+        private const string UninstallConfig = "{\"passphrase\":\"uninstall-secret\"}";
+
+        [Fact]
+        public void AppliesTheWindowsModuleTheToggleAndTheAgentConfigs()
+        {
+            string metadata = "{\"version\":\"1\",\"integration\":\"edr\",\"modules\":["
+                + "{\"FileName\":\"msp-lwt-edr-module.zip\",\"Architecture\":\"64\",\"Version\":\"2.1.0\",\"OS\":\"Windows\","
+                + "\"Sha256checksum\":\"AA11\",\"Sha1checksum\":\"BB22\",\"SizeInBytes\":4096,\"DownloadUrl\":\"file:///nowhere/msp-lwt-edr-module.zip\"},"
+                + "{\"FileName\":\"msp-lwt-edr-module\",\"Architecture\":\"64\",\"Version\":\"9.9.9\",\"OS\":\"Linux\",\"SizeInBytes\":1}]}";
+
+            new LwtConfigReader().ProcessLWTConfigurationsFromNcentral(Message(
+                Entry(LWTKeys.LWTS1ConfigKey, "true"),
+                Entry(LWTKeys.LwtInstallerMetaData, metadata),
+                Entry(LWTKeys.LwtS1InstallerConfig, InstallConfig),
+                Entry(LWTKeys.LwtS1UninstallerConfig, UninstallConfig),
+                Entry(LWTKeys.LwtCheckStatus, "true")));
+
+            Assert.True(File.Exists(Path.Combine(ConfigFolder, "LightWeightConfig.xml")));
+            LwtConfig config = LwtConfig.Instance;
+            Assert.Equal("True", config.Enabled.Serialized);
+            Assert.True(config.CheckStatus);
+            Assert.Equal("Windows", config.OS);
+            Assert.Equal("2.1.0", config.Version);
+            Assert.Equal("msp-lwt-edr-module.zip", config.FileName);
+            Assert.Equal("AA11", config.Sha256checksum);
+            Assert.Equal("BB22", config.Sha1checksum);
+            Assert.Equal(4096, config.SizeInBytes);
+            Assert.Equal("file:///nowhere/msp-lwt-edr-module.zip", config.DownloadUrl);
+
+            Assert.Equal(InstallConfig, File.ReadAllText(Path.Combine(TempFolder, LWTKeys.LwtS1InstallConfig)));
+            string encrypted = File.ReadAllText(Path.Combine(TempFolder, LWTKeys.LwtS1UninstallConfigEncrypted));
+            Assert.DoesNotContain("uninstall-secret", encrypted);
+            Assert.NotEmpty(Convert.FromBase64String(encrypted));
+        }
+    }
+}
