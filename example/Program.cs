@@ -4,7 +4,10 @@
 using System.IO;
 using dradaria.agent.framework.serverproxy;
 using LightWeightIntegration;
+using log4net;
 using log4net.Config;
+using log4net.Core;
+using log4net.Repository.Hierarchy;
 using Newtonsoft.Json;
 
 namespace LwtAgentExample
@@ -14,6 +17,7 @@ namespace LwtAgentExample
         public static void Main(string[] args)
         {
             BasicConfigurator.Configure();
+            ((Hierarchy)LogManager.GetRepository()).Root.Level = Level.All;
             LwtMaint.Instance.Start();
             if (args.Length > 0)
             {
