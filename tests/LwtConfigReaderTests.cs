@@ -6,9 +6,6 @@ namespace LightWeightIntegration.Tests
 {
     public class LwtConfigReaderTests : AgentTest
     {
-        private const string InstallConfig = "{\"agent_version\":\"23.4.1\",\"console_url\":\"https://console.test\"}";
-        private const string UninstallConfig = "{\"passphrase\":\"uninstall-secret\"}";
-
         [Fact]
         public void AppliesTheWindowsModuleTheToggleAndTheAgentConfigs()
         {
@@ -17,12 +14,7 @@ namespace LightWeightIntegration.Tests
                 + "\"Sha256checksum\":\"AA11\",\"Sha1checksum\":\"BB22\",\"SizeInBytes\":4096,\"DownloadUrl\":\"file:///nowhere/msp-lwt-edr-module.zip\"},"
                 + "{\"FileName\":\"msp-lwt-edr-module\",\"Architecture\":\"64\",\"Version\":\"9.9.9\",\"OS\":\"Linux\",\"SizeInBytes\":1}]}";
 
-            new LwtConfigReader().ProcessLWTConfigurationsFromNcentral(Message(
-                Entry(LWTKeys.LWTS1ConfigKey, "true"),
-                Entry(LWTKeys.LwtInstallerMetaData, metadata),
-                Entry(LWTKeys.LwtS1InstallerConfig, InstallConfig),
-                Entry(LWTKeys.LwtS1UninstallerConfig, UninstallConfig),
-                Entry(LWTKeys.LwtCheckStatus, "true")));
+            new LwtConfigReader().ProcessLWTConfigurationsFromNcentral(Message(true, metadata, true));
 
             Assert.True(File.Exists(Path.Combine(ConfigFolder, "LightWeightConfig.xml")));
             LwtConfig config = LwtConfig.Instance;
