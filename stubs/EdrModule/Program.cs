@@ -1,7 +1,8 @@
 // Stand-in for the EDR module, msp-lwt-edr-module.exe, that the feature zip brings. It installs,
 // uninstalls and reports a pretend EDR agent, whose id, version and console address it keeps in
 // edr-agent-state.json beside itself. The agent's version and console address come from the install
-// config's agent_version and console_url; the agent id is new at each install.
+// config's agent_version and console_url; the agent id is new at each install. Both status actions
+// print whether the agent is installed; discover also writes the discovery file.
 // A pending reboot of the machine is the environment variable EDR_MODULE_PENDING_REBOOT: "before"
 // (install refuses) or "after" (install goes ahead, and a reboot is still needed).
 using System;
@@ -59,13 +60,12 @@ namespace EdrModule
                 WriteDiscovery(agent, rebootRequired);
                 return rebootRequired ? 3010 : 0;
             }
-            if (command == "status --action=discover")
+            if (command == "status --action=discover" || command == "status --action=isinstalled")
             {
-                WriteDiscovery(agent, rebootRequired);
-                return 0;
-            }
-            if (command == "status --action=isinstalled")
-            {
+                if (command.EndsWith("discover"))
+                {
+                    WriteDiscovery(agent, rebootRequired);
+                }
                 Console.WriteLine(agent != null ? "SentinelOne is installed" : "SentinelOne is not installed");
                 return 0;
             }
