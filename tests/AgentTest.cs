@@ -1,8 +1,10 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
+using dradaria.agent.framework;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
 using log4net.Appender;
@@ -84,7 +86,7 @@ namespace LightWeightIntegration.Tests
         /// A message whose Windows module is a feature zip of the EDR module stand-in, made in the
         /// test's server folder, with its size and hashes (or the given SHA-256).
         /// </summary>
-        protected static T_Config[] FeatureMessage(bool enabled, string sha256 = null)
+        protected static T_Config[] FeatureMessage(bool enabled, string sha256 = null, bool checkStatus = false)
         {
             string zipPath = Path.Combine(Directory.CreateDirectory(ServerFolder).FullName, "msp-lwt-edr-module.zip");
             if (!File.Exists(zipPath))
@@ -104,7 +106,15 @@ namespace LightWeightIntegration.Tests
                 SizeInBytes = data.Length,
                 DownloadUrl = new Uri(zipPath).AbsoluteUri
             };
-            return Message(enabled, JsonConvert.SerializeObject(new { version = "1", integration = "edr", modules = new[] { module } }));
+            return Message(enabled, JsonConvert.SerializeObject(new { version = "1", integration = "edr", modules = new[] { module } }), checkStatus);
+        }
+
+        /// <summary>
+        /// Records a reboot request made an hour before this machine's boot, as after a reboot.
+        /// </summary>
+        protected static void SetRebootRequestTimeBeforeBoot()
+        {
+            ApplianceConfig.Instance.lwtS1RebootRequestTime = SystemTicks.GetSystemStartupTime().AddHours(-1).ToString(LWTKeys.DateFormat, CultureInfo.InvariantCulture);
         }
 
         private static string Hex(byte[] hash)

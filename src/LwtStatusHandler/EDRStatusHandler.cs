@@ -16,7 +16,7 @@ namespace LightWeightIntegration.LwtStatusHandler
         private LwtInstallStatus _installStatus;
         private static readonly object _statusLock = new object();
         private readonly object lockNewInstallationInfoAvailable = new object();
-        private bool _newInstallationInfoAvailable = true;
+        private static bool _newInstallationInfoAvailable = true;
 
         public EDRStatusHandler()
         {
