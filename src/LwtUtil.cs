@@ -556,7 +556,7 @@ namespace LightWeightIntegration
                 string installerPath = string.Empty;
                 string uninstalljson = string.Empty;
                 installerPath = Path.Combine(str, "msp-lwt-edr-module.exe");
-                uninstalljson = Path.Combine(str, "s1_uninstall.json");
+                uninstalljson = Path.Combine(str, "s1_uninstall_enc.txt");
 
                 if (!File.Exists(installerPath) || !File.Exists(uninstalljson))
                 {
