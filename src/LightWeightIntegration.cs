@@ -872,6 +872,7 @@ namespace LightWeightIntegration
       //The n-central configs the value of Enabled
       initialEnabledValue = _ilwtConfig.Enabled.Serialized == "False" || _ilwtConfig.Enabled.Serialized == "Unknown" ? false : true;
       initialCheckStatusValue = false;
+      bool lwtEntryFound = false;
       LwtMetaDataDict.Clear();
       try
       {
@@ -892,6 +893,7 @@ namespace LightWeightIntegration
                   if (item.ComplexValues != null && item.ComplexValues.Length > 0)
                   {
                     _ilwtConfig.CheckStatus = false;
+                    lwtEntryFound = true;
 
                     foreach (var value in item.ComplexValues)
                     {
@@ -982,9 +984,14 @@ namespace LightWeightIntegration
           }
 
           /// <summary>
-          /// Save the Lwt settings to file 
+          /// Save the Lwt settings to file: a message without the MSP_LWT_S1 entry changes nothing,
+          /// and one without a Windows module keeps the stored one
           /// </summary>
-          _ilwtConfig = LwtMetaDataDict[0];
+          if (!lwtEntryFound)
+          {
+            return;
+          }
+          _ilwtConfig = LwtMetaDataDict.ContainsKey(0) ? LwtMetaDataDict[0] : LwtConfig.Instance;
           _ilwtConfig.Save();
 
           /// <summary>

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using dradaria.agent.framework.serverproxy;
 using Xunit;
 
 namespace LightWeightIntegration.Tests
@@ -32,6 +34,19 @@ namespace LightWeightIntegration.Tests
             string encrypted = File.ReadAllText(Path.Combine(TempFolder, LWTKeys.LwtS1UninstallConfigEncrypted));
             Assert.DoesNotContain("uninstall-secret", encrypted);
             Assert.NotEmpty(Convert.FromBase64String(encrypted));
+        }
+
+        [Fact]
+        public void AMessageWithoutInstallerMetadataKeepsTheStoredModuleAndActsOnTheToggle()
+        {
+            new LwtConfigReader().ProcessLWTConfigurationsFromNcentral(FeatureMessage(true));
+            T_Config[] message = FeatureMessage(false);
+            message[0].ComplexValues = message[0].ComplexValues.Where(v => v.Key1 != LWTKeys.LwtInstallerMetaData).ToArray();
+
+            new LwtConfigReader().ProcessLWTConfigurationsFromNcentral(message);
+
+            Assert.Equal(LwtUtil.LwtExecutionStatus.UninstallSuccessful, new LwtUtil().GetCurrentState());
+            Assert.Equal("msp-lwt-edr-module.zip", LwtConfig.Instance.FileName);
         }
     }
 }
