@@ -269,6 +269,17 @@ namespace LightWeightIntegration
           _logger.TraceFormat("Install S1 Agent: Exit code: {0}", Iprocessresult.ExitCode);
           _logger.TraceFormat("Install S1 Agent: ProcessOutput:{0}, ProcessErrorOutput:{1}", Iprocessresult.ProcessOutput, Iprocessresult.ProcessErrorOutput);
         }
+
+        if (Iprocessresult.ExitCode == LWTKeys.failedInstallation)
+        {
+          logMessage = string.Format("S1 install failed with exit code {0}.", Iprocessresult.ExitCode);
+          if (_logger != null && _logger.IsErrorEnabled)
+          {
+            _logger.ErrorFormat(logMessage);
+          }
+          _statusHandler.UpdateAndSendStatusData(LwtInstallStatus.InstallationFailed, logMessage, true);
+          return LwtUtil.LwtExecutionStatus.InstallationFailed;
+        }
         
         /// <summary>
         /// Check for reboot requirements

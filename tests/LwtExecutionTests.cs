@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using dradaria.agent.framework;
 using dradaria.agent.Reboot;
+using dradaria.agent.framework.serverproxy;
 using Xunit;
 
 namespace LightWeightIntegration.Tests
@@ -32,6 +34,18 @@ namespace LightWeightIntegration.Tests
             Assert.Contains("install_status = NotInstalled", Logged());
             Regex lwtFiles = new Regex("^(msp-lwt|msp_lwt|s1_)");
             Assert.DoesNotContain(Directory.GetFiles(TempFolder), f => lwtFiles.IsMatch(Path.GetFileName(f)));
+        }
+
+        [Fact]
+        public void AnInstallThatExitsWithTheFailureCodeIsSavedAsFailed()
+        {
+            T_Config[] message = FeatureMessage(true);
+            message[0].ComplexValues.Single(v => v.Key1 == LWTKeys.LwtS1InstallerConfig).Values[0] = "not a config";
+
+            new LwtConfigReader().ProcessLWTConfigurationsFromNcentral(message);
+
+            Assert.Equal(LwtUtil.LwtExecutionStatus.InstallationFailed, lwtUtil.GetCurrentState());
+            Assert.Contains("install_status = InstallationFailed", Logged());
         }
 
         [Fact]
