@@ -239,9 +239,10 @@ namespace LightWeightIntegration
                     lwtUtil.SetRebootRequestTime(false);
                     if(lwtUtil.CheckReverseActionRequest(execStatus))
                     {
-                        // Any uninstall result other than RebootRequired is saved as
-                        // UninstallFailed, which the retry path then handles.
-                        execStatus = executionManager.LwtAction.UninstallS1Agent() == LwtUtil.LwtInstallStatus.RebootRequired ? LwtUtil.LwtExecutionStatus.RebootRequiredUninstall : LwtUtil.LwtExecutionStatus.UninstallFailed;
+                        // Any uninstall result other than RebootRequired or NotInstalled is saved
+                        // as UninstallFailed, which the retry path then handles.
+                        LwtUtil.LwtInstallStatus uninstallStatus = executionManager.LwtAction.UninstallS1Agent();
+                        execStatus = uninstallStatus == LwtUtil.LwtInstallStatus.RebootRequired ? LwtUtil.LwtExecutionStatus.RebootRequiredUninstall : uninstallStatus == LwtUtil.LwtInstallStatus.NotInstalled ? LwtUtil.LwtExecutionStatus.UninstallSuccessful : LwtUtil.LwtExecutionStatus.UninstallFailed;
                     }
                     break;
                 default:

@@ -58,6 +58,7 @@ namespace LightWeightIntegration.Tests
 
             Assert.Contains("install_status = Uninstalling", Logged());
             Assert.Equal(LwtUtil.LwtInstallStatus.NotInstalled, new EDRStatusHandler().CurrentInstallStatus);
+            Assert.Equal(LwtUtil.LwtExecutionStatus.UninstallSuccessful, lwtUtil.GetCurrentState());
         }
 
         [Fact]
