@@ -220,11 +220,14 @@ namespace LightWeightIntegration
                     execStatus = lwtUtil.SendDiscoveryCmd(true);
                     if (execStatus == LwtUtil.LwtExecutionStatus.RebootRequiredAfterInstall)
                     {
-                        // A discovery result that still needs a reboot first records a new request
-                        // time, which is then cleared by the call below.
+                        // A discovery result that still needs a reboot records a new request time;
+                        // any other result clears it.
                         lwtUtil.SetRebootRequestTime(true);
                     }
-                    lwtUtil.SetRebootRequestTime(false);
+                    else
+                    {
+                        lwtUtil.SetRebootRequestTime(false);
+                    }
                     break;
                 case LwtUtil.LwtExecutionStatus.RebootRequiredUninstall:
                     execStatus = LwtUtil.LwtExecutionStatus.UninstallSuccessful;

@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using dradaria.agent.framework.util;
 using LightWeightIntegration.LwtStatusHandler;
 using Xunit;
 
@@ -22,6 +24,20 @@ namespace LightWeightIntegration.Tests
 
             Assert.Equal(LwtUtil.LwtExecutionStatus.InstallationSuccessfulNoRebootRequired, lwtUtil.GetCurrentState());
             Assert.Contains("install_status = Installed", Logged());
+        }
+
+        [Fact]
+        public void ARebootStillNeededAfterTheRebootIsRequestedAgain()
+        {
+            Environment.SetEnvironmentVariable(PendingRebootVariable, "after");
+            new LwtConfigReader().ProcessLWTConfigurationsFromNcentral(FeatureMessage(true));
+            SetRebootRequestTimeBeforeBoot();
+
+            RunMaintenancePass();
+
+            Assert.Equal(LwtUtil.LwtExecutionStatus.RebootRequiredAfterInstall, lwtUtil.GetCurrentState());
+            DateTime requestTime = DateTime.ParseExact(lwtUtil.GetRebootRequestTime(), LWTKeys.DateFormat, CultureInfo.InvariantCulture);
+            Assert.True(requestTime > SystemTicks.GetSystemStartupTime());
         }
 
         [Fact]
