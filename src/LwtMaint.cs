@@ -88,6 +88,7 @@ namespace LightWeightIntegration
             try
             {
                 triggeredThreadUsingDelegates.Stop();
+                lwtMaintenanceTimer.Enabled = false;
             }
             catch (Exception e)
             {
