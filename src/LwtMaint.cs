@@ -188,7 +188,7 @@ namespace LightWeightIntegration
             }
             catch (Exception e)
             {
-                if (logger != null && logger.IsInfoEnabled) logger.Debug("Interrupted: ", e);
+                if (logger != null && logger.IsErrorEnabled) logger.Error("Interrupted: ", e);
             }
             finally
             {

@@ -376,7 +376,7 @@ namespace LightWeightIntegration
             {
                 if (logger != null)
                 {
-                    logger.ErrorFormat("CheckSystemRebootStatus(): failed to get reboot status", ex.ToString());
+                    logger.ErrorFormat("CheckSystemRebootStatus(): failed to get reboot status: {0}", ex.ToString());
                 }
                 return false;
             }

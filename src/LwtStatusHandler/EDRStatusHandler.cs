@@ -61,8 +61,8 @@ namespace LightWeightIntegration.LwtStatusHandler
                 var atLeastOneLinePresent = false;
                 string sha1 = string.Empty;
                 using (var stream = File.OpenRead(Path.Combine(Utility.GetTempFolder(), "msp_lwt_edr_discovery.json")))
+                using (var sha_1 = new SHA1CryptoServiceProvider())
                 {
-                    var sha_1 = new SHA1CryptoServiceProvider();
                     var hash = sha_1.ComputeHash(stream);
                     sha1 = BitConverter.ToString(hash).Replace("-", string.Empty);
                     // The result is true whenever the hash differs from the stored one, including
@@ -211,7 +211,7 @@ namespace LightWeightIntegration.LwtStatusHandler
                     CurrentInstallStatus = LwtInstallStatus.Unknown;
                     oneDeepComplexT.AddComplexValue("install_status", CurrentInstallStatus);
                     oneDeepComplexT.AddComplexValue("status_details", "Launch process failed for S1 installation status. Failing Execution task.");
-                    // Unlike the other early exits, no status update is sent here.
+                    SendComponentStatusUpdate(oneDeepComplexT, _logger);
                     return CurrentInstallStatus;
                 }
 
