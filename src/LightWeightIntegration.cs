@@ -884,6 +884,7 @@ namespace LightWeightIntegration
       initialEnabledValue = _ilwtConfig.Enabled.Serialized == "False" || _ilwtConfig.Enabled.Serialized == "Unknown" ? false : true;
       initialCheckStatusValue = false;
       bool lwtEntryFound = false;
+      bool lwtMetaDataFound = false;
       LwtMetaDataDict.Clear();
       try
       {
@@ -914,6 +915,7 @@ namespace LightWeightIntegration
                       }
                       else if (value.Key1 == LWTKeys.LwtInstallerMetaData)
                       {
+                        lwtMetaDataFound = true;
                         LwtMetaDataDict = ParseTconfig(value) ?? new Dictionary<int, ILwtConfig>();
                       }
                       else if (value.Key1 == LWTKeys.LwtS1InstallerConfig)
@@ -996,13 +998,13 @@ namespace LightWeightIntegration
 
           /// <summary>
           /// Save the Lwt settings to file: a message without the MSP_LWT_S1 entry changes nothing,
-          /// and one without a Windows module keeps the stored one
+          /// one without installer metadata keeps the stored module, and metadata without a Windows module stops here
           /// </summary>
           if (!lwtEntryFound)
           {
             return;
           }
-          _ilwtConfig = LwtMetaDataDict.ContainsKey(0) ? LwtMetaDataDict[0] : LwtConfig.Instance;
+          _ilwtConfig = lwtMetaDataFound ? LwtMetaDataDict[0] : LwtConfig.Instance;
           _ilwtConfig.Save();
 
           /// <summary>

@@ -48,5 +48,18 @@ namespace LightWeightIntegration.Tests
             Assert.Equal(LwtUtil.LwtExecutionStatus.UninstallSuccessful, new LwtUtil().GetCurrentState());
             Assert.Equal("msp-lwt-edr-module.zip", LwtConfig.Instance.FileName);
         }
+
+        [Fact]
+        public void InstallerMetadataWithoutAWindowsModuleDownloadsAndRunsNothing()
+        {
+            T_Config[] message = FeatureMessage(true);
+            T_Config metadata = message[0].ComplexValues.First(v => v.Key1 == LWTKeys.LwtInstallerMetaData);
+            metadata.Values[0] = metadata.Values[0].Replace("\"OS\":\"Windows\"", "\"OS\":\"Linux\"");
+
+            new LwtConfigReader().ProcessLWTConfigurationsFromNcentral(message);
+
+            Assert.Equal(LwtUtil.LwtExecutionStatus.unknown, new LwtUtil().GetCurrentState());
+            Assert.False(File.Exists(Path.Combine(TempFolder, LWTKeys.LwtInstaller)));
+        }
     }
 }
