@@ -248,12 +248,12 @@ namespace LightWeightIntegration
         /// <summary>
         /// Launch Process
         /// </summary>
-        var Iprocessresult = _iProcessLauncher.LaunchProcess(null, installCmdArgument, LWTKeys.executionTimeOutInSeconds, _logger, true);
+        var processResult = _iProcessLauncher.LaunchProcess(null, installCmdArgument, LWTKeys.executionTimeOutInSeconds, _logger, true);
 
         /// <summary>
         /// check if Launch process failed
         /// </summary>
-        if (Iprocessresult == null)
+        if (processResult == null)
         {
           logMessage = "Launch process failed for S1 install. Unable to launch a process with the given configuration. Failing Execution task.";
           if (_logger != null && _logger.IsErrorEnabled)
@@ -266,13 +266,13 @@ namespace LightWeightIntegration
 
         if (_logger != null)
         {
-          _logger.TraceFormat("Install S1 Agent: Exit code: {0}", Iprocessresult.ExitCode);
-          _logger.TraceFormat("Install S1 Agent: ProcessOutput:{0}, ProcessErrorOutput:{1}", Iprocessresult.ProcessOutput, Iprocessresult.ProcessErrorOutput);
+          _logger.TraceFormat("Install S1 Agent: Exit code: {0}", processResult.ExitCode);
+          _logger.TraceFormat("Install S1 Agent: ProcessOutput:{0}, ProcessErrorOutput:{1}", processResult.ProcessOutput, processResult.ProcessErrorOutput);
         }
 
-        if (Iprocessresult.ExitCode == LWTKeys.failedInstallation)
+        if (processResult.ExitCode == LWTKeys.failedInstallation)
         {
-          logMessage = string.Format("S1 install failed with exit code {0}.", Iprocessresult.ExitCode);
+          logMessage = string.Format("S1 install failed with exit code {0}.", processResult.ExitCode);
           if (_logger != null && _logger.IsErrorEnabled)
           {
             _logger.ErrorFormat(logMessage);
@@ -348,22 +348,22 @@ namespace LightWeightIntegration
         /// <summary>
         /// Launch Uninstall Process
         /// </summary>
-        var Iprocessresult = _iProcessLauncher.LaunchProcess(null, installCmdArgument, LWTKeys.executionTimeOutInSeconds, _logger, true);
+        var processResult = _iProcessLauncher.LaunchProcess(null, installCmdArgument, LWTKeys.executionTimeOutInSeconds, _logger, true);
 
         /// <summary>
         /// Delete File in Background
         /// </summary>
-        System.Action t2 = () =>
+        System.Action deleteConfigInBackground = () =>
         {
           DeleteUninstallConfig(Path.Combine(executableLocation, LWTKeys.LwtS1UninstallConfig), 3);
           return;
         };
-        System.Threading.Tasks.Task.Run(t2);
+        System.Threading.Tasks.Task.Run(deleteConfigInBackground);
 
         /// <summary>
         /// check if Launch uninstall process failed
         /// </summary>
-        if (Iprocessresult == null)
+        if (processResult == null)
         {
           logMessage = "Launch process failed for S1 uninstall. Unable to launch a process with the given configuration. Failing Execution task.";
           if (_logger != null && _logger.IsErrorEnabled)
@@ -375,8 +375,8 @@ namespace LightWeightIntegration
 
         if (_logger != null)
         {
-          _logger.TraceFormat("Uninstall S1 Agent: Exit code: {0}", Iprocessresult.ExitCode);
-          _logger.TraceFormat("Uninstall S1 Agent: ProcessOutput:{0}, ProcessErrorOutput:{1}", Iprocessresult.ProcessOutput, Iprocessresult.ProcessErrorOutput);
+          _logger.TraceFormat("Uninstall S1 Agent: Exit code: {0}", processResult.ExitCode);
+          _logger.TraceFormat("Uninstall S1 Agent: ProcessOutput:{0}, ProcessErrorOutput:{1}", processResult.ProcessOutput, processResult.ProcessErrorOutput);
         }
 
         LwtInstallStatus status = LwtInstallStatus.Unknown;
@@ -458,8 +458,8 @@ namespace LightWeightIntegration
         if (System.IO.File.Exists(jsonPath))
         {
           discoveryJson = System.IO.File.ReadAllText(jsonPath);
-          DiscoveryJson discoveryJSon = JsonConvert.DeserializeObject<DiscoveryJson>(discoveryJson);
-          if (discoveryJSon.reboot_required == "true" && string.IsNullOrEmpty(discoveryJSon.third_party_agent_id) && string.IsNullOrEmpty(discoveryJSon.third_party_version))
+          DiscoveryJson discoveryStatus = JsonConvert.DeserializeObject<DiscoveryJson>(discoveryJson);
+          if (discoveryStatus.reboot_required == "true" && string.IsNullOrEmpty(discoveryStatus.third_party_agent_id) && string.IsNullOrEmpty(discoveryStatus.third_party_version))
           {
             if (_logger.IsWarnEnabled)
             {
@@ -467,7 +467,7 @@ namespace LightWeightIntegration
             }
             return LwtExecutionStatus.RebootRequiredBeforeInstall;
           }
-          else if (discoveryJSon.reboot_required == "true" && !string.IsNullOrEmpty(discoveryJSon.third_party_agent_id) && !string.IsNullOrEmpty(discoveryJSon.third_party_version))
+          else if (discoveryStatus.reboot_required == "true" && !string.IsNullOrEmpty(discoveryStatus.third_party_agent_id) && !string.IsNullOrEmpty(discoveryStatus.third_party_version))
           {
             if (_logger.IsWarnEnabled)
             {
@@ -475,7 +475,7 @@ namespace LightWeightIntegration
             }
             return LwtExecutionStatus.RebootRequiredAfterInstall;
           }
-          else if (discoveryJSon.reboot_required == "false" && !string.IsNullOrEmpty(discoveryJSon.third_party_agent_id) && !string.IsNullOrEmpty(discoveryJSon.third_party_version))
+          else if (discoveryStatus.reboot_required == "false" && !string.IsNullOrEmpty(discoveryStatus.third_party_agent_id) && !string.IsNullOrEmpty(discoveryStatus.third_party_version))
           {
             if (_logger.IsWarnEnabled)
             {

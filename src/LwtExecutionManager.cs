@@ -103,14 +103,14 @@ namespace LightWeightIntegration
                 {
                     LwtUtil.LwtExecutionStatus currentStatus;
 
-                    var StatusHandler = new LwtStatusHandler.EDRStatusHandler();
+                    var statusHandler = new LwtStatusHandler.EDRStatusHandler();
                     /* 
                      * send Initial install status update when S1 install from LWT is ON
                      */
                     currentStatus = lwtUtil.GetCurrentState();
                     if (LwtConfig.Instance.CheckStatus)
                     {
-                        StatusHandler.CheckAndSendStatusData(true, true);
+                        statusHandler.CheckAndSendStatusData(true, true);
                     }
 
                     switch (currentStatus)
@@ -119,7 +119,7 @@ namespace LightWeightIntegration
                         // started; LwtMaint moves these states forward on its own cycle.
                         case LwtUtil.LwtExecutionStatus.RebootRequiredBeforeInstall:
                         case LwtUtil.LwtExecutionStatus.PostRebootAction:
-                            StatusHandler.CheckAndSendStatusData(false, false);
+                            statusHandler.CheckAndSendStatusData(false, false);
                             if (_logger != null && _logger.IsWarnEnabled)
                             {
                                 _logger.WarnFormat(" DealWithLightWeightIntegrationConfig: User attempted Install/Uninstall before previous execution completed.");
@@ -131,7 +131,7 @@ namespace LightWeightIntegration
                             break;
 
                         default:
-                            var packageStatus = StatusHandler.CurrentInstallStatus;
+                            var packageStatus = statusHandler.CurrentInstallStatus;
                             {
                                 if (LwtConfig.Instance.Enabled)
                                 {
@@ -245,7 +245,7 @@ namespace LightWeightIntegration
                 {
                     // ParseExact throws on a stored value in any other format; the outer catch
                     // logs it and no reboot is queued on this pass.
-                    DateTime tmp =
+                    DateTime requestTime =
                         DateTime.ParseExact(rebootRequestTime, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                     if (_logger != null)
                     {
@@ -253,7 +253,7 @@ namespace LightWeightIntegration
                     }
                     // The request came after the last boot, so the reboot has not happened yet and
                     // the queue entry must still exist.
-                    if (tmp > systemStartTime)
+                    if (requestTime > systemStartTime)
                     {
                         if (_logger != null)
                         {

@@ -134,7 +134,7 @@ namespace LightWeightIntegration
         /// </summary>
         public LwtExecutionStatus PostRebootAction()
         {
-            string str = string.Empty;
+            string tempFolder = string.Empty;
             string installerPath = string.Empty;
             string installjson = string.Empty;
             string rebootTime = string.Empty;
@@ -160,9 +160,9 @@ namespace LightWeightIntegration
                         return LwtExecutionStatus.RebootRequiredBeforeInstall;
                     }
 
-                    str = Utility.GetTempFolder();
-                    installerPath = Path.Combine(str, "msp-lwt-edr-module.exe");
-                    installjson = Path.Combine(str, "s1_install.json");
+                    tempFolder = Utility.GetTempFolder();
+                    installerPath = Path.Combine(tempFolder, "msp-lwt-edr-module.exe");
+                    installjson = Path.Combine(tempFolder, "s1_install.json");
 
                     // Both the installer and its install JSON must still be in the temp folder;
                     // without either the install counts as failed.
@@ -209,13 +209,13 @@ namespace LightWeightIntegration
         {
             try
             {
-                string str = string.Empty;
-                string InstallerPath = string.Empty;
+                string discoveryCmd = string.Empty;
+                string tempPath = string.Empty;
                 if (logger != null && logger.IsWarnEnabled) { logger.WarnFormat(" SendDiscoveryCmd(): Attempting to send discovery cmd post installation after reboot"); }
 
-                str = GetDiscoveryCmd(out InstallerPath);
+                discoveryCmd = GetDiscoveryCmd(out tempPath);
 
-                if (string.IsNullOrEmpty(str) || string.IsNullOrEmpty(InstallerPath))
+                if (string.IsNullOrEmpty(discoveryCmd) || string.IsNullOrEmpty(tempPath))
                 {
                     if (logger != null)
                     {
@@ -226,11 +226,11 @@ namespace LightWeightIntegration
                
                 // Checked in the folder returned by GetDiscoveryCmd, the same folder the command
                 // changes into.
-                if (File.Exists(Path.Combine(InstallerPath, "msp-lwt-edr-module.exe")))
+                if (File.Exists(Path.Combine(tempPath, "msp-lwt-edr-module.exe")))
                 {
                     // Runs with a 1800-second timeout, that is 30 minutes. Only a null result
                     // counts as failure; the exit code is not checked here.
-                    ProcessLauncher.ProcessExecutionResult executionResult = _iProcessLauncher.LaunchProcess(null, str, 1800, logger, true);
+                    ProcessLauncher.ProcessExecutionResult executionResult = _iProcessLauncher.LaunchProcess(null, discoveryCmd, 1800, logger, true);
 
                     if (executionResult == null)
                     {
@@ -241,7 +241,7 @@ namespace LightWeightIntegration
                         return installed ? LwtExecutionStatus.RebootRequiredAfterInstall : LwtExecutionStatus.unknown;
                     }
 
-                    return IsInstalled(InstallerPath);
+                    return IsInstalled(tempPath);
                 }
                 else
                 {
@@ -334,13 +334,13 @@ namespace LightWeightIntegration
             try
             {
 
-                string str = string.Empty;
+                string discoveryCmd = string.Empty;
                 string cdStartpath = "/c cd";
                 tempPath = Utility.GetTempFolder();
                 string preCmdConjunc = "&&";
-                str = "msp-lwt-edr-module.exe status --action=discover";
+                discoveryCmd = "msp-lwt-edr-module.exe status --action=discover";
 
-                return string.Join(" ", cdStartpath, tempPath, preCmdConjunc, str);
+                return string.Join(" ", cdStartpath, tempPath, preCmdConjunc, discoveryCmd);
             }
             catch (Exception ex)
             {
@@ -434,10 +434,10 @@ namespace LightWeightIntegration
         {
             try
             {
-                DateTime systemcheckfiveminutesstartUpTime = SystemTicks.GetSystemStartupTime().AddMinutes(5);
+                DateTime systemStartUpTimePlusFiveMinutes = SystemTicks.GetSystemStartupTime().AddMinutes(5);
 
-                DateTime development = DateTime.Now;
-                if (development > systemcheckfiveminutesstartUpTime)
+                DateTime now = DateTime.Now;
+                if (now > systemStartUpTimePlusFiveMinutes)
                 {
                     return true;
                 }
@@ -550,13 +550,13 @@ namespace LightWeightIntegration
 
             try
             {
-                string str = string.Empty;
-                str = Utility.GetTempFolder();
+                string tempFolder = string.Empty;
+                tempFolder = Utility.GetTempFolder();
 
                 string installerPath = string.Empty;
                 string uninstalljson = string.Empty;
-                installerPath = Path.Combine(str, "msp-lwt-edr-module.exe");
-                uninstalljson = Path.Combine(str, "s1_uninstall_enc.txt");
+                installerPath = Path.Combine(tempFolder, "msp-lwt-edr-module.exe");
+                uninstalljson = Path.Combine(tempFolder, "s1_uninstall_enc.txt");
 
                 if (!File.Exists(installerPath) || !File.Exists(uninstalljson))
                 {
@@ -614,8 +614,8 @@ namespace LightWeightIntegration
         {
             if (logger != null && logger.IsWarnEnabled) { logger.WarnFormat(" ValidateUnknownFailedStatus(): verify unknown status"); }
 
-            string str = string.Empty;
-            str = Utility.GetTempFolder();
+            string tempFolder = string.Empty;
+            tempFolder = Utility.GetTempFolder();
             LwtExecutionStatus installstatus;
             LwtExecutionStatus executionstatus;
             LwtExecutionStatus uninstallstatus;
@@ -625,7 +625,7 @@ namespace LightWeightIntegration
             {
                 if (status == LwtExecutionStatus.unknown)
                 {
-                    installstatus = IsInstalled(str);
+                    installstatus = IsInstalled(tempFolder);
                     switch (installstatus)
                     {
                         case LwtExecutionStatus.RebootRequiredAfterInstall:
@@ -650,7 +650,7 @@ namespace LightWeightIntegration
                     // uninstall branch below.
                     if (installstatus == LwtExecutionStatus.unknown && LwtConfig.Instance.Enabled)
                     {
-                        installstatus = ReAttemptS1Install(str);
+                        installstatus = ReAttemptS1Install(tempFolder);
                         if (logger != null) { logger.DebugFormat("ValidateUnknownFailedStatus():Updated state: {0}", installstatus.ToString()); }
                         return installstatus;
                     }
@@ -658,7 +658,7 @@ namespace LightWeightIntegration
 
                 if (status == LwtExecutionStatus.InstallationFailed && LwtConfig.Instance.Enabled)
                 {
-                    executionstatus = ReAttemptS1Install(str);
+                    executionstatus = ReAttemptS1Install(tempFolder);
                     if (logger != null) { logger.DebugFormat("ValidateUnknownFailedStatus():Updated state: {0}", executionstatus.ToString()); }
                     finalstatus = executionstatus;
                 }
@@ -722,18 +722,18 @@ namespace LightWeightIntegration
             try
             {
                 DirectoryInfo baseDirectory = new DirectoryInfo(Utility.ApplianceBaseDirectory);
-                string str = Path.Combine(baseDirectory.FullName, "Temp");
+                string tempFolder = Path.Combine(baseDirectory.FullName, "Temp");
 
-                if (Directory.Exists(str) && Directory.GetFiles(str) != null)
+                if (Directory.Exists(tempFolder) && Directory.GetFiles(tempFolder) != null)
                 {
                     // Matches only file names beginning with msp-lwt, msp_lwt or s1_, so other
                     // temp files are kept.
                     Regex setupFileFilter = new Regex("^(msp-lwt|msp_lwt|s1_)");
-                    lwtFilesAndDirs.AddRange(Directory.GetFiles(str, "*.*").Where(f => setupFileFilter.IsMatch(Path.GetFileName(f))));
+                    lwtFilesAndDirs.AddRange(Directory.GetFiles(tempFolder, "*.*").Where(f => setupFileFilter.IsMatch(Path.GetFileName(f))));
 
                     // The logs path is added without checking that it exists;
                     // DeleteFileOrDirectory skips it if absent.
-                    lwtFilesAndDirs.Add(Path.Combine(str, "logs"));
+                    lwtFilesAndDirs.Add(Path.Combine(tempFolder, "logs"));
                 }
             }
             catch (Exception e)

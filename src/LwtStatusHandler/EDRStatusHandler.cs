@@ -58,26 +58,26 @@ namespace LightWeightIntegration.LwtStatusHandler
         {
             try
             {
-                var atLeastOneLinePresent = false;
+                var isChanged = false;
                 string sha1 = string.Empty;
                 using (var stream = File.OpenRead(Path.Combine(Utility.GetTempFolder(), "msp_lwt_edr_discovery.json")))
-                using (var sha_1 = new SHA1CryptoServiceProvider())
+                using (var sha1Provider = new SHA1CryptoServiceProvider())
                 {
-                    var hash = sha_1.ComputeHash(stream);
+                    var hash = sha1Provider.ComputeHash(stream);
                     sha1 = BitConverter.ToString(hash).Replace("-", string.Empty);
                     // The result is true whenever the hash differs from the stored one, including
                     // the first run when no hash has been stored yet. The new hash is saved only
                     // after the stream is closed.
-                    atLeastOneLinePresent = !sha1.Equals(LwtConfig.Instance.DiscoveryDataHash, StringComparison.OrdinalIgnoreCase);
+                    isChanged = !sha1.Equals(LwtConfig.Instance.DiscoveryDataHash, StringComparison.OrdinalIgnoreCase);
                 }
 
-                if (atLeastOneLinePresent)
+                if (isChanged)
                 {
                     _logger.TraceFormat("IsChangedDiscoveryFile: msp_lwt_edr_discovery.json was rewrited, going to update DiscoveryDataHash");
                     LwtConfig.Instance.DiscoveryDataHash = sha1;
                 }
 
-                return atLeastOneLinePresent;
+                return isChanged;
             }
             catch (Exception e)
             {
@@ -127,9 +127,9 @@ namespace LightWeightIntegration.LwtStatusHandler
                     }
                 }
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                _logger?.ErrorFormat("UpdateAndSendStatusData(): Failed to get s1 agent status: {0}", ex1.ToString());
+                _logger?.ErrorFormat("UpdateAndSendStatusData(): Failed to get s1 agent status: {0}", ex.ToString());
                 return LwtInstallStatus.Unknown;
             }
         }
@@ -172,9 +172,9 @@ namespace LightWeightIntegration.LwtStatusHandler
                 // including null or "True", falls through to Installed or NotInstalled.
                 CurrentInstallStatus = json.reboot_required == "true" ? LwtInstallStatus.RebootRequired : isInstalled ? LwtInstallStatus.Installed : LwtInstallStatus.NotInstalled;
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                _logger?.ErrorFormat("*** ERROR *** Failed to get s1 agent status: {0}", ex1.ToString());
+                _logger?.ErrorFormat("*** ERROR *** Failed to get s1 agent status: {0}", ex.ToString());
                 CurrentInstallStatus = LwtInstallStatus.Unknown;
             }
 
@@ -253,12 +253,12 @@ namespace LightWeightIntegration.LwtStatusHandler
 
                 SendComponentStatusUpdate(oneDeepComplexT, _logger);
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                _logger?.ErrorFormat("*** ERROR *** Failed to get s1 agent status: {0}", ex1.ToString());
+                _logger?.ErrorFormat("*** ERROR *** Failed to get s1 agent status: {0}", ex.ToString());
                 CurrentInstallStatus = LwtInstallStatus.Unknown;
                 oneDeepComplexT.AddComplexValue("install_status", LwtInstallStatus.Unknown);
-                oneDeepComplexT.AddComplexValue("status_details", "Failed to get s1 agent status: " + ex1.ToString());
+                oneDeepComplexT.AddComplexValue("status_details", "Failed to get s1 agent status: " + ex.ToString());
                 SendComponentStatusUpdate(oneDeepComplexT, _logger);
             }
 
@@ -280,9 +280,9 @@ namespace LightWeightIntegration.LwtStatusHandler
                     json = JsonConvert.DeserializeObject<DiscoveryJson>(text);
                 }
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                _logger?.ErrorFormat(" *** ERROR *** Failed to read discovery file: {0}", ex1.ToString());
+                _logger?.ErrorFormat(" *** ERROR *** Failed to read discovery file: {0}", ex.ToString());
             }
             return json;
         }
@@ -305,12 +305,12 @@ namespace LightWeightIntegration.LwtStatusHandler
                     "&&",
                     isStatusAction ? "msp-lwt-edr-module.exe  status --action=isinstalled" : "msp-lwt-edr-module.exe status --action=discover");
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
                 // The out parameter has to be assigned on every path. An empty string is returned
                 // so that callers treat the status as Unknown.
                 golangLocation = "";
-                _logger?.ErrorFormat(" *** ERROR *** Failed to get cmd string: {0}", ex1.ToString());
+                _logger?.ErrorFormat(" *** ERROR *** Failed to get cmd string: {0}", ex.ToString());
             }
             return string.Empty;
         }
