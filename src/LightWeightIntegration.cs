@@ -379,13 +379,11 @@ namespace LightWeightIntegration
           _logger.TraceFormat("Uninstall S1 Agent: ProcessOutput:{0}, ProcessErrorOutput:{1}", processResult.ProcessOutput, processResult.ProcessErrorOutput);
         }
 
-        LwtInstallStatus status = LwtInstallStatus.Unknown;
         if (_logger.IsWarnEnabled)
         {
           _logger.WarnFormat(logMessage);
         }
-        status = _statusHandler.UpdateAndSendStatusData(LwtInstallStatus.CheckStatus, "", true);
-        return status;
+        return _statusHandler.UpdateAndSendStatusData(LwtInstallStatus.CheckStatus, "", true);
       }
       catch (Exception ex)
       {

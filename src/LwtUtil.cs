@@ -95,7 +95,7 @@ namespace LightWeightIntegration
             {
                 try
                 {
-                    ApplianceConfig.Instance.lwtState = state.ToString(); ;
+                    ApplianceConfig.Instance.lwtState = state.ToString();
                 }
                 catch (Exception ex)
                 {
@@ -582,14 +582,12 @@ namespace LightWeightIntegration
 
                 else if (uninstallstatus == LwtInstallStatus.Unknown)
                 {
-                    LwtExecutionStatus executionStatus = LwtExecutionStatus.UninstallFailedWillNotReAttempt;
-                    return executionStatus;
+                    return LwtExecutionStatus.UninstallFailedWillNotReAttempt;
                 }
 
                 else if (uninstallstatus == LwtInstallStatus.NotInstalled)
                 {
-                    LwtExecutionStatus executionStatus = LwtExecutionStatus.UninstallSuccessful;
-                    return executionStatus;
+                    return LwtExecutionStatus.UninstallSuccessful;
                 }
 
                 // Any install status other than the three mapped above is treated as a final
