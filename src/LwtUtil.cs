@@ -230,7 +230,7 @@ namespace LightWeightIntegration
                 {
                     // Runs with a 1800-second timeout, that is 30 minutes. Only a null result
                     // counts as failure; the exit code is not checked here.
-                    ProcessLauncher.ProcessExecutionResult executionResult = _iProcessLauncher.LaunchProcess(null, discoveryCmd, 1800, logger, true);
+                    ProcessLauncher.ProcessExecutionResult executionResult = _iProcessLauncher.LaunchProcess(null, discoveryCmd, LWTKeys.executionTimeOutInSeconds, logger, true);
 
                     if (executionResult == null)
                     {

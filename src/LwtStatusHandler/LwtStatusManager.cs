@@ -19,7 +19,7 @@ namespace LightWeightIntegration.LwtStatusHandler
         /// </summary>
         public string ExecuteGolangCmd(string cmd, IAgentLog logger)
         {
-            ProcessLauncher.ProcessExecutionResult result = _processLauncher.LaunchProcess(null, cmd, 300, logger, true);
+            ProcessLauncher.ProcessExecutionResult result = _processLauncher.LaunchProcess(null, cmd, LWTKeys.DefaultExecutionTimeOutInSeconds, logger, true);
             if (result == null)
             {
                 if (logger.IsErrorEnabled)
