@@ -445,14 +445,14 @@ namespace LightWeightIntegration
     /// <summary>
     /// Get reboot status from discovery json
     /// </summary>
-    /// <param name="filePath">The folder that holds the discovery json.</param>
+    /// <param name="tempPath">The folder that holds the discovery json.</param>
     /// <returns>The reboot status read from the discovery json.</returns>
-    public LwtExecutionStatus GetRebootStatus(string filePath)
+    public LwtExecutionStatus GetRebootStatus(string tempPath)
     {
       try
       {
         string discoveryJson = string.Empty;
-        string jsonPath = Path.Combine(filePath, LWTKeys.lwtDiscoveryJson);
+        string jsonPath = Path.Combine(tempPath, LWTKeys.lwtDiscoveryJson);
         if (System.IO.File.Exists(jsonPath))
         {
           discoveryJson = System.IO.File.ReadAllText(jsonPath);

@@ -121,7 +121,7 @@ namespace LightWeightIntegration
         /// configured hashes both match. A missing or locked file ends in the catch and returns
         /// false.
         /// </summary>
-        private bool ValidateSha256Checksum(string filePath, string ActualSha256Value)
+        private bool ValidateSha256Checksum(string filePath, string expectedSha256Value)
         {
             string shaFile = string.Empty;
             try
@@ -134,7 +134,7 @@ namespace LightWeightIntegration
                         // BitConverter gives "AB-CD-…"; with the dashes removed, a 32-byte hash
                         // becomes 64 hex characters.
                         shaFile = BitConverter.ToString(fileHash).Replace("-", String.Empty);
-                        return shaFile.Equals(ActualSha256Value, StringComparison.OrdinalIgnoreCase);
+                        return shaFile.Equals(expectedSha256Value, StringComparison.OrdinalIgnoreCase);
                     }
                 }
             }

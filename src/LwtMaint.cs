@@ -23,7 +23,7 @@ namespace LightWeightIntegration
         private static readonly LwtMaint instance = new LwtMaint();
 
         private TriggeredThreadUsingDelegates triggeredThreadUsingDelegates;
-        private string lwtTimer = "LwtMaintenanceTimer";
+        private string lwtTimerName = "LwtMaintenanceTimer";
         private TimerReplacement lwtMaintenanceTimer;
         private string lwtMaintenanceThreadName = "LwtMaintenanceThread";
         private LwtUtil lwtUtil;
@@ -39,7 +39,7 @@ namespace LightWeightIntegration
             // A queue size of 1 keeps triggers from piling up behind a long-running pass.
             triggeredThreadUsingDelegates.MaxQueueSize = 1;
             triggeredThreadUsingDelegates.ExecuteTask += DoWork;
-            lwtMaintenanceTimer = new TimerReplacement(lwtTimer, logger, FIFTEEN_MIN_MS);
+            lwtMaintenanceTimer = new TimerReplacement(lwtTimerName, logger, FIFTEEN_MIN_MS);
             lwtMaintenanceTimer.Elapsed += MaintenanceTimerElapsed;
             lwtUtil = new LwtUtil();
             executionManager = new LwtExecutionManager();
